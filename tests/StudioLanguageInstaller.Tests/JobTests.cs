@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -5,7 +6,7 @@ using Xunit;
 
 namespace StudioLanguageInstaller.Tests {
     public class JobTests {
-        internal const string Translated = "文件 | 打开 | 保存 | Recent Files";
+        const string Translated = "文件 | 打开 | 保存 | Recent Files";
 
         [Fact]
         public void CommandLineInstallTranslatesTheModulesAndWritesThePreference() {
@@ -44,13 +45,14 @@ namespace StudioLanguageInstaller.Tests {
                     var output = new StringBuilder();
                     window.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
                     window.BeginOutputReadLine();
+                    Func<string> seen = () => { lock (output) return output.ToString(); };
                     Thread.Sleep(5000);
                     Assert.False(Directory.Exists(s.Backups));
                     Sandbox.Finish(studio);
-                    for (int i = 0; i < 60 && !output.ToString().Contains(Translated); i++) Thread.Sleep(1000);
+                    for (int i = 0; i < 60 && !seen().Contains(Translated); i++) Thread.Sleep(1000);
                     // Closing the input ends the Studio stand-in that the window opened.
                     window.Kill(); window.StandardInput.Close();
-                    Assert.Contains(Translated, output.ToString());
+                    Assert.Contains(Translated, seen());
                 }
             }
         }
