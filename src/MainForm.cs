@@ -28,7 +28,7 @@ namespace StudioLanguageInstaller {
         /// <summary>
         /// Language code passed to Install; the retry button resets it to zh-CN.
         /// </summary>
-        string requested = "zh-CN";
+        string language = "zh-CN";
         /// <summary>
         /// Chooses Restore over Install. The restore button sets it, retry clears it, and browsing
         /// leaves it unchanged.
@@ -52,7 +52,7 @@ namespace StudioLanguageInstaller {
             Controls.Add(browse);
             status.Text = "正在检查 Studio 位置与当前资源结构…"; status.Location = new Point(30, 194); status.Size = new Size(588, 58); Controls.Add(status);
             progress.Location = new Point(30, 258); progress.Size = new Size(588, 7); progress.Style = ProgressBarStyle.Marquee; Controls.Add(progress);
-            retry.Text = "安装／重试"; retry.Location = new Point(30, 285); retry.Size = new Size(120, 36); retry.Click += (_, __) => { requested = "zh-CN"; restoring = false; completed = false; StartWork(); }; Controls.Add(retry);
+            retry.Text = "安装／重试"; retry.Location = new Point(30, 285); retry.Size = new Size(120, 36); retry.Click += (_, __) => { language = "zh-CN"; restoring = false; completed = false; StartWork(); }; Controls.Add(retry);
             restore.Text = "恢复原版"; restore.Location = new Point(164, 285); restore.Size = new Size(120, 36); restore.Click += (_, __) => { restoring = true; completed = false; StartWork(); }; Controls.Add(restore);
             open.Text = "打开 Studio"; open.Location = new Point(488, 285); open.Size = new Size(130, 36); open.Click += (_, __) => Launch(); Controls.Add(open);
             Controls.Add(new Label { Text = "先备份再安装；不修改工程文件。已打开的 Studio 需先保存并关闭。", Location = new Point(30, 338), Size = new Size(590, 22), ForeColor = Color.DimGray, Font = new Font(Font.FontFamily, 9) });
@@ -79,7 +79,7 @@ namespace StudioLanguageInstaller {
             try {
                 // The engine runs off the UI thread, so report forwards each message with
                 // BeginInvoke. The engine is disposed when the work finishes or throws.
-                await Task.Run(() => { using (var engine = new Engine(path)) { var report = new Action<string>(message => BeginInvoke(new Action(() => status.Text = message))); if (restoring) engine.Restore(report); else engine.Install(requested, true, report); } });
+                await Task.Run(() => { using (var engine = new Engine(path)) { var report = new Action<string>(message => BeginInvoke(new Action(() => status.Text = message))); if (restoring) engine.Restore(report); else engine.Install(language, true, report); } });
                 // completed is set only on success; after a failure the timer stays stopped and a
                 // button click is needed.
                 completed = true; progress.Style = ProgressBarStyle.Blocks; progress.Value = 100;
