@@ -29,7 +29,7 @@ namespace StudioLanguageInstaller {
             candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),"UnicView Studio"));
             foreach(var root in new[]{Registry.CurrentUser,Registry.LocalMachine}) foreach(var path in new[]{@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"}) {
                 // Keys that raise SecurityException are skipped.
-                try { using(var k=root.OpenSubKey(path)) { if(k==null) continue; foreach(var child in k.GetSubKeyNames()) try { using(var id=k.OpenSubKey(child)) { var name=Convert.ToString(id.GetValue("DisplayName")); if(name!=null && name.IndexOf("UnicView Studio",StringComparison.OrdinalIgnoreCase)>=0) { var loc=Convert.ToString(id.GetValue("InstallLocation")); if(!string.IsNullOrWhiteSpace(loc)) candidates.Add(loc); } } } catch(SecurityException){} } } catch(SecurityException){}
+                try { using(var k=root.OpenSubKey(path)) { if(k==null) continue; foreach(var child in k.GetSubKeyNames()) try { using(var entry=k.OpenSubKey(child)) { var name=Convert.ToString(entry.GetValue("DisplayName")); if(name!=null && name.IndexOf("UnicView Studio",StringComparison.OrdinalIgnoreCase)>=0) { var loc=Convert.ToString(entry.GetValue("InstallLocation")); if(!string.IsNullOrWhiteSpace(loc)) candidates.Add(loc); } } } catch(SecurityException){} } } catch(SecurityException){}
             }
             return candidates.FirstOrDefault(p=>File.Exists(Path.Combine(p,"UnicViewStudio.WPF.exe")))??"";
         }
