@@ -40,8 +40,7 @@ namespace StudioLanguageInstaller {
             Font = new Font("Microsoft YaHei UI", 10);
             ClientSize = new Size(650, 370); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen; BackColor = Color.FromArgb(247, 249, 250);
-            var title = new Label { Text = "UnicView Studio · 自适应汉化", Font = new Font(Font.FontFamily, 18, FontStyle.Bold), Location = new Point(28, 24), Size = new Size(590, 38) };
-            Controls.Add(title);
+            Controls.Add(new Label { Text = "UnicView Studio · 自适应汉化", Font = new Font(Font.FontFamily, 18, FontStyle.Bold), Location = new Point(28, 24), Size = new Size(590, 38) });
             Controls.Add(new Label { Text = "自适应资源结构　·　独立中文词库　·　保留英文", Location = new Point(30, 73), Size = new Size(580, 24), ForeColor = Color.DimGray });
             Controls.Add(new Label { Text = "安装位置", Location = new Point(30, 116), AutoSize = true });
             directory.Text = detected; directory.Location = new Point(30, 145); directory.Size = new Size(488, 28); Controls.Add(directory);
