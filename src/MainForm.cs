@@ -81,7 +81,7 @@ namespace StudioLanguageInstaller {
                 await Task.Run(() => { using (var engine = new Engine(path)) { var report = new Action<string>(message => BeginInvoke(new Action(() => status.Text = message))); if (restoring) engine.Restore(report); else engine.Install(language, true, report); } });
                 // completed is set only on success; after a failure the timer stays stopped and a
                 // button click is needed.
-                completed = true; progress.Style = ProgressBarStyle.Blocks; progress.Value = 100;
+                completed = true; progress.Style = ProgressBarStyle.Blocks; progress.Value = progress.Maximum;
                 if (!restoring) { status.Text = "安装完成，正在打开中文 Studio。\r\n菜单“设置 → 语言”可选 English；原生其他语言保持原有状态。"; Launch(); }
                 else status.Text = "已恢复原版。备份仍保留，可再次安装中文语言包。";
             } catch (Exception ex) { status.Text = ex.Message; progress.Style = ProgressBarStyle.Blocks; MessageBox.Show(this, ex.Message, "语言包未完成", MessageBoxButtons.OK, MessageBoxIcon.Information); }
